@@ -195,6 +195,21 @@ namespace CaldeVia.Tests
         }
 
         [Fact]
+        public void ReplaceSelfMovesTheNewExeOverTheOld()
+        {
+            var exe   = Path.Combine(Directory.CreateDirectory(Path.Combine(dir, "app 100%")).FullName, "app.exe");
+            var fresh = exe + ".new";
+            var bat   = Path.Combine(Path.GetTempPath(), "veltalio_selfupdate.bat");
+            File.WriteAllText(exe, "old");
+            File.WriteAllText(fresh, "new");
+            Updater.ReplaceSelf(fresh, exe);
+            for (int i = 0; i < 100 && (File.Exists(fresh) || File.Exists(bat)); i++) Thread.Sleep(100);
+            Assert.Equal("new", File.ReadAllText(exe));
+            Assert.False(File.Exists(fresh));
+            Assert.False(File.Exists(bat));
+        }
+
+        [Fact]
         public void WriteVersionIsReadBack()
         {
             Assert.False(Updater.TryReadLocalVersion(dir, out _, out _));
